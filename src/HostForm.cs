@@ -17,7 +17,7 @@ namespace WallpaperCalendar
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WallpaperCalendar");
 
         // A roaming or redirected profile can come up after logon, so retry for up to a minute.
-        public static void WaitForconfigDir()
+        public static void WaitForConfigDir()
         {
             for (int i = 0; i < 60; i++)
             {
