@@ -46,8 +46,9 @@ namespace WallpaperCalendar
                     StartPosition = FormStartPosition.Manual, Bounds = s.Bounds };
                 p.W.Source = new Uri(Path.Combine(exeDir, "calendar.html"));
                 p.F.Controls.Add(p.W);
-                // Closing is asked for by the user or the session; losing the window is not.
-                p.F.FormClosing += (o, e) => userExit = true;
+                // The user or the session ending asks a panel to close; losing its window does not.
+                p.F.FormClosing += (o, e) => userExit |= e.CloseReason == CloseReason.UserClosing
+                    || e.CloseReason == CloseReason.WindowsShutDown;
                 p.F.HandleDestroyed += (o, e) => Close();
                 p.F.Show();
                 Attach(p);
