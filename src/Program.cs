@@ -48,7 +48,7 @@ namespace WallpaperCalendar
             try { instanceMutex.ReleaseMutex(); } catch { }
             try { instanceMutex.Close(); } catch { }
 
-            System.Threading.Thread.Sleep(1500);
+            Thread.Sleep(1500);
 
             try
             {
@@ -66,7 +66,7 @@ namespace WallpaperCalendar
             {
                 // At logon the desktop is still loading, so wait before attaching:
                 // 8 s for a portable copy, 45 s otherwise.
-                System.Threading.Thread.Sleep(
+                Thread.Sleep(
                     Directory.Exists(Path.Combine(
                         Path.GetDirectoryName(Application.ExecutablePath), "portable-data"))
                         ? 8000 : 45000);
