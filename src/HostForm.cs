@@ -27,7 +27,7 @@ namespace WallpaperCalendar
         }
 
         // Never throws: the crash handler calls it.
-        public static void Beacon(string message)
+        public static void Log(string message)
         {
             try
             {
@@ -77,7 +77,7 @@ namespace WallpaperCalendar
             }
             catch (Exception e)
             {
-                Beacon("no wallpaper layer on this desktop: " + e.Message);
+                Log("no wallpaper layer on this desktop: " + e.Message);
             }
         }
     }

@@ -39,10 +39,10 @@ namespace WallpaperCalendar
 
             if (n >= 5)
             {
-                HostForm.Beacon(reason + " — giving up after 5 rapid respawns");
+                HostForm.Log(reason + " — giving up after 5 rapid respawns");
                 return;
             }
-            HostForm.Beacon(reason + " — relaunching to re-attach (respawn " + (n + 1) + ")");
+            HostForm.Log(reason + " — relaunching to re-attach (respawn " + (n + 1) + ")");
 
             // The child must not find our instance alive, so drop the mutex before spawning it.
             try { instanceMutex.ReleaseMutex(); } catch { }
@@ -83,7 +83,7 @@ namespace WallpaperCalendar
 
             AppDomain.CurrentDomain.UnhandledException += (s, ue) =>
             {
-                HostForm.Beacon("UNHANDLED EXCEPTION: " + ue.ExceptionObject);
+                HostForm.Log("UNHANDLED EXCEPTION: " + ue.ExceptionObject);
                 RespawnIfUnexpected("engine crashed");
             };
 
