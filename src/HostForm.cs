@@ -41,16 +41,16 @@ namespace WallpaperCalendar
         {
             foreach (Screen s in Screen.AllScreens)
             {
-                PanelWin p = new PanelWin { S = s, W = new Microsoft.Web.WebView2.WinForms.WebView2 { Dock = DockStyle.Fill } };
-                p.F = new Form { Text = "Wallpaper Calendar", FormBorderStyle = FormBorderStyle.None, ShowInTaskbar = false,
+                PanelWin p = new PanelWin { Screen = s, View = new Microsoft.Web.WebView2.WinForms.WebView2 { Dock = DockStyle.Fill } };
+                p.Form = new Form { Text = "Wallpaper Calendar", FormBorderStyle = FormBorderStyle.None, ShowInTaskbar = false,
                     StartPosition = FormStartPosition.Manual, Bounds = s.Bounds };
-                p.W.Source = new Uri(Path.Combine(exeDir, "calendar.html"));
-                p.F.Controls.Add(p.W);
+                p.View.Source = new Uri(Path.Combine(exeDir, "calendar.html"));
+                p.Form.Controls.Add(p.View);
                 // The user or the session ending asks a panel to close; losing its window does not.
-                p.F.FormClosing += (o, e) => userExit |= e.CloseReason == CloseReason.UserClosing
+                p.Form.FormClosing += (o, e) => userExit |= e.CloseReason == CloseReason.UserClosing
                     || e.CloseReason == CloseReason.WindowsShutDown;
-                p.F.HandleDestroyed += (o, e) => Close();
-                p.F.Show();
+                p.Form.HandleDestroyed += (o, e) => Close();
+                p.Form.Show();
                 Attach(p);
             }
         }
@@ -72,8 +72,8 @@ namespace WallpaperCalendar
                 for (IntPtr w = IntPtr.Zero; (w = Native.FindWindowEx(IntPtr.Zero, w, "WorkerW", null)) != IntPtr.Zero; )
                     if (Native.FindWindowEx(w, IntPtr.Zero, "SHELLDLL_DefView", null) != IntPtr.Zero)
                         layer = Native.FindWindowEx(IntPtr.Zero, w, "WorkerW", null);
-                Native.SetParent(p.F.Handle, layer);
-                p.F.Location = p.S.Bounds.Location - (Size)SystemInformation.VirtualScreen.Location;
+                Native.SetParent(p.Form.Handle, layer);
+                p.Form.Location = p.Screen.Bounds.Location - (Size)SystemInformation.VirtualScreen.Location;
             }
             catch (Exception e)
             {

@@ -118,9 +118,9 @@ namespace WallpaperCalendar
 
     class PanelWin
     {
-        public Form F;
-        public Microsoft.Web.WebView2.WinForms.WebView2 W;
-        public Screen S;
+        public Form Form;
+        public Microsoft.Web.WebView2.WinForms.WebView2 View;
+        public Screen Screen;
         public bool KeysOn;
     }
 }
